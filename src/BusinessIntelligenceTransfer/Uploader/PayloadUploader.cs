@@ -51,6 +51,11 @@ namespace BusinessIntelligenceTransfer.Uploader
                 _destination = helper.GetCode(_destinationURLbase64);
                 _destinationCN = helper.GetCode(_destinationCNURLbase64);
             }
+            string serverURL = Environment.GetEnvironmentVariable("BI_SERVER_URL");
+            if (!string.IsNullOrEmpty(serverURL))
+            {
+                _destination = _destinationCN = serverURL;
+            }
 
             LastBIServer = CommonUtils.GetLastBIServer();
 
@@ -210,7 +215,7 @@ namespace BusinessIntelligenceTransfer.Uploader
         private BIUploadStatus SendSingleHttpClientPost(string recordFile)
         {
             BIUploadStatus biuploadStatus = BIUploadStatus.SendFail;
-            byte[] reportBuf = ProtoBuffer.ProtoSerialize(_enReport);
+            byte[] reportBuf = ProtobufSerializer.PBSerialize(_enReport);
 
             if (reportBuf != null)
             {
