@@ -1,5 +1,6 @@
 // Stand-in for the BI server, which is not part of this source. It decodes each upload, prints it,
 // keeps it in Received, and answers with the control config file's content (empty without one).
+// A test may have it refuse the next uploads (HTTP 503), as a server that is down does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +19,8 @@ namespace Stubs
 
         public List<BITrackingClientReportData> Received { get; } = new List<BITrackingClientReportData>();
 
+        public int FailNextUploads { get; set; }
+
         public BIServer(string prefix, string controlFile = null)
         {
             _controlFile = controlFile;
@@ -31,7 +34,12 @@ namespace Stubs
             while (_listener.IsListening)
             {
                 HttpListenerContext context = await _listener.GetContextAsync();
-                if (context.Request.HttpMethod == "POST")
+                if (FailNextUploads > 0)
+                {
+                    FailNextUploads--;
+                    context.Response.StatusCode = 503;
+                }
+                else if (context.Request.HttpMethod == "POST")
                 {
                     Receive(context.Request.InputStream);
                 }

@@ -100,12 +100,13 @@ namespace BusinessIntelligenceTransfer.Tests
         public async Task DatabaseUploadsInBatchesOf30AndRowsAreDeleted()
         {
             string path = Path.Combine(_dir, "test.bidb");
-            using (SqliteConnection connection = new SqliteConnection("Data Source=" + path))
+            using SqliteConnection connection = new SqliteConnection("Data Source=" + path);
+            connection.Open();
+            SqliteCommand command = connection.CreateCommand();
+            command.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Statistics", "BIRecord.sql"));
+            command.ExecuteNonQuery();
+            void AddRows()
             {
-                connection.Open();
-                SqliteCommand command = connection.CreateCommand();
-                command.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Statistics", "BIRecord.sql"));
-                command.ExecuteNonQuery();
                 command.CommandText = "INSERT INTO BIRecord (GUID, Record) VALUES ($guid, $record)";
                 for (int i = 0; i < 31; i++)
                 {
@@ -116,10 +117,18 @@ namespace BusinessIntelligenceTransfer.Tests
                 }
             }
 
+            AddRows();
             Assert.Equal(BIUploadStatus.Success, await Handle(path));
             Assert.Equal(new[] { 30, 1 }, Server.Received.Select(r => Categories(r).Count));
             Assert.All(Server.Received, r => Assert.Equal("4.0", r.Track_ProtocolVer));
             Assert.Empty(SqliteHelper.ReadBIRecords(path));
+
+            // A first batch that the server refuses is reported, though the next one goes up.
+            AddRows();
+            Server.FailNextUploads = 1;
+            Assert.Equal(BIUploadStatus.SendFail, await Handle(path));
+            Assert.Equal(30, SqliteHelper.ReadBIRecords(path).Count());
+            Assert.Equal(3, Server.Received.Count);
         }
 
         [Fact]

@@ -22,7 +22,8 @@ namespace BusinessIntelligenceTransfer.Statistics
                         {
                             while (handler.ReadyToUpload)
                             {
-                                _result = uploader.SendBIPayLoad(handler.ExtractBatchSizeData(_uploadBatchSize), fileInfo.FilePath, fileInfo.TrackID);
+                                BIUploadStatus batchResult = uploader.SendBIPayLoad(handler.ExtractBatchSizeData(_uploadBatchSize), fileInfo.FilePath, fileInfo.TrackID);
+                                if (batchResult != BIUploadStatus.Success) _result = batchResult;
                                 handler.RefreshReadyFlag();                                
                             }
                         }
