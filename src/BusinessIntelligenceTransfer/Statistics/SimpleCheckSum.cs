@@ -23,6 +23,12 @@ namespace BusinessIntelligenceTransfer.Statistics
         // Main validation function, returns whether data is valid
         public bool ValidateCheckSumString(string sourceStr,out string outStr)
         {
+            if (sourceStr.Length < 2)
+            {
+                outStr = "Unknown";
+                return false;
+            }
+
             // Step 1: Separate content use passed in calculateChecksum
             var content = sourceStr.Substring(2);
 
