@@ -26,7 +26,7 @@ namespace BusinessIntelligenceTransfer.Statistics
 
                 valueToBytes = Encoding.UTF8.GetBytes(input);
                
-                _sha256 = SHA256.Create();
+                _sha256 ??= SHA256.Create();
                 string hex = BitConverter.ToString(_sha256.ComputeHash(valueToBytes));
                 _outHash = hex.Replace("-", "");
             }
@@ -61,6 +61,7 @@ namespace BusinessIntelligenceTransfer.Statistics
 
         public void Dispose()
         {
+            _sha256?.Dispose();
             GC.SuppressFinalize(this);
         }
     }
