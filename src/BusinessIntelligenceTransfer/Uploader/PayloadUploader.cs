@@ -208,7 +208,7 @@ namespace BusinessIntelligenceTransfer.Uploader
         private static string _destinationCN;      
         private static HttpClient _singleHttpClient;
         private static string _trackProtocolVer = "2.0e";
-        private static int _biServerType;
+        private static BIServerType _biServerType;
 
         #region pbSingleHttpClientPost_New
 
@@ -224,7 +224,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                     string BIServerURL = String.Empty;
                     _biServerType = GetBIServerType(CommonUtils.GetSystemRegion(),
                                                     CommonUtils.GetSystemTimeZone());
-                    if (_biServerType == 1)//CN BI Server
+                    if (_biServerType == BIServerType.China)//CN BI Server
                     {
                         BIServerURL = _destinationCN;
                     }
@@ -232,7 +232,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                     {
                         BIServerURL = _destination;
                     }
-                    LastBIServer = _biServerType;
+                    LastBIServer = (int)_biServerType;
                     biuploadStatus = SendBIRequest(BIServerURL, reportBuf, recordFile);
 
                     return biuploadStatus;
@@ -245,7 +245,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 
                 //Server GlobalIP veryfy machanism - If BIServerType==Detecting and TimeZone==CN(UTC+8), we will check if globIP correct
                 bool bInGlobal = false;
-                if (_biServerType == 0)
+                if (_biServerType == BIServerType.WorldWide)
                 {
                     if (CommonUtils.GetSystemAutoTimezoneFlag())
                     {
@@ -263,7 +263,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 {
                     try
                     {
-                        LastBIServer = 1;
+                        LastBIServer = (int)BIServerType.China;
                         biuploadStatus = SendBIRequest(_destinationCN, reportBuf, recordFile);
                         return biuploadStatus;
                     }
@@ -365,16 +365,16 @@ namespace BusinessIntelligenceTransfer.Uploader
             return true; // 全部为空，返回 true
         }
 
-        private static int GetBIServerType(string region, string timeZoneType)
+        private static BIServerType GetBIServerType(string region, string timeZoneType)
         {
             if((region == "CN") 
                   &&( timeZoneType == _cnTimeZoneName))
             {
-                return 1;
+                return BIServerType.China;
             }
             else
             {
-                return 0;
+                return BIServerType.WorldWide;
             }
             
         }
