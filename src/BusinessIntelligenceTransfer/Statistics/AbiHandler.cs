@@ -34,7 +34,7 @@ namespace BusinessIntelligenceTransfer.Statistics
                     _result = await handler.ParserAndStatistics();
                     if (_result == BIUploadStatus.Success) 
                     {
-                        using (BusinessIntelligenceTransfer.Uploader.PayloadUploader uploader = new BusinessIntelligenceTransfer.Uploader.PayloadUploader(_configUtils, fileInfo.IsDebugBI))
+                        using (PayloadUploader uploader = new PayloadUploader(_configUtils, fileInfo.IsDebugBI))
                         {
                             _result = uploader.SendBIPayLoad(handler.UploadPayload, fileInfo.FilePath, fileInfo.TrackID);
                         }

@@ -25,9 +25,9 @@ namespace BusinessIntelligenceTransfer.Statistics
 
             try
             {
-                using (AesCryptoServiceProvider aesProvider = new System.Security.Cryptography.AesCryptoServiceProvider())
+                using (AesCryptoServiceProvider aesProvider = new AesCryptoServiceProvider())
                 {
-                    aesProvider.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+                    aesProvider.Padding = PaddingMode.PKCS7;
                     aesProvider.Key = GenerateInternalKeyAndIV();
                     aesProvider.IV = IV;
                     
@@ -56,9 +56,9 @@ namespace BusinessIntelligenceTransfer.Statistics
             string strOut = "";
             try
             {
-                using (AesCryptoServiceProvider aesProvider = new System.Security.Cryptography.AesCryptoServiceProvider())
+                using (AesCryptoServiceProvider aesProvider = new AesCryptoServiceProvider())
                 {
-                    aesProvider.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+                    aesProvider.Padding = PaddingMode.PKCS7;
                     aesProvider.Key = GenerateInternalKeyAndIV();
                     aesProvider.IV = IV;
                     using (ICryptoTransform decryptor = aesProvider.CreateDecryptor(aesProvider.Key, aesProvider.IV))

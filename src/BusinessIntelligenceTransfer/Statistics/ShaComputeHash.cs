@@ -22,9 +22,7 @@ namespace BusinessIntelligenceTransfer.Statistics
             try
             {
                 string input = hashSource.Trim();
-                byte[] valueToBytes = new byte[0];
-
-                valueToBytes = Encoding.UTF8.GetBytes(input);
+                byte[] valueToBytes = Encoding.UTF8.GetBytes(input);
                
                 _sha256 ??= SHA256.Create();
                 string hex = BitConverter.ToString(_sha256.ComputeHash(valueToBytes));

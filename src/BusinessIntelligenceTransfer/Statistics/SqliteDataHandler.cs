@@ -18,7 +18,7 @@ namespace BusinessIntelligenceTransfer.Statistics
                     _result = await handler.ParseSqliteData();
                     if (_result == BIUploadStatus.Success)
                     {
-                        using (BusinessIntelligenceTransfer.Uploader.PayloadUploader uploader = new BusinessIntelligenceTransfer.Uploader.PayloadUploader(_configUtils, fileInfo.IsDebugBI, 3))
+                        using (PayloadUploader uploader = new PayloadUploader(_configUtils, fileInfo.IsDebugBI, 3))
                         {
                             while (handler.ReadyToUpload)
                             {

@@ -41,7 +41,6 @@ namespace BusinessIntelligenceTransfer.Uploader
         static PayloadUploader()
         {
             ServicePointManager.DefaultConnectionLimit = 10;
-            ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol ;
            
             string _destinationURLbase64 = "n3aNQh0uPbRe2GukXKF14pk9sNGsec7EwcXTy8nHWWnbTyPss4AB5Y5me4xDx9Gp+ZwQWtcnW9SVdwwNIYGlKF07qJ716KNjeUjTpndMq24=";
             string _destinationCNURLbase64 = "n3aNQh0uPbRe2GukXKF14pk9sNGsec7EwcXTy8nHWWnm1gJ+o225jywYBbYDClxF9RYler2Q5ptc/t5NeXvjw20ygJQ9Tg/JsZYBdHEjxt8=";
@@ -157,14 +156,14 @@ namespace BusinessIntelligenceTransfer.Uploader
             }
             catch (Exception ex)
             {
-                BILog.LogCritical(_className, "[SendBIPayLoad] Exception2: " + ex.ToString(), 243);;
+                BILog.LogCritical(_className, "[SendBIPayLoad] Exception2: " + ex.ToString(), 243);
             }
             return BIUploadStatus.SendFail;
         }
         private byte[] GetSha256HashCode(string SN, string UUID, string Caller, DateTime Time, out String base64code)
         {
             byte[] newValue = null;
-            base64code = String.Empty; ;
+            base64code = String.Empty;
             try
             {
                 String value = SN + UUID + Caller + Time.ToString("MM\\/dd\\/yyyy HH:mm:ss:fff");
@@ -463,7 +462,7 @@ namespace BusinessIntelligenceTransfer.Uploader
 
                 if (bi.Client_Events.Count == 0)
                 {
-                    needRemove.Add(bi); ;
+                    needRemove.Add(bi);
                     continue;
                 }
             }
