@@ -16,8 +16,8 @@ namespace BusinessIntelligenceTransfer.Statistics
                 //Remove old abi
                 try
                 {
-                    DateTime oldAbiFilesCreationTime = File.GetLastWriteTimeUtc(fileInfo.FilePath);
-                    if (DateTime.UtcNow > oldAbiFilesCreationTime + TimeSpan.FromDays(90))
+                    DateTime abiFileLastWriteTime = File.GetLastWriteTimeUtc(fileInfo.FilePath);
+                    if (DateTime.UtcNow > abiFileLastWriteTime + TimeSpan.FromDays(90))
                     {
                         File.Delete(fileInfo.FilePath);
                         BILog.Log("AbiHandler", "[Handle] Delete too old BI file without upload: " + fileInfo.FilePath, 29, true);

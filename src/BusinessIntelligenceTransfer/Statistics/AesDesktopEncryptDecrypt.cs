@@ -63,9 +63,9 @@ namespace BusinessIntelligenceTransfer.Statistics
                     aesProvider.IV = IV;
                     using (ICryptoTransform decryptor = aesProvider.CreateDecryptor(aesProvider.Key, aesProvider.IV))
                     {
-                        using (MemoryStream memSteam = new MemoryStream(Convert.FromBase64String(source)))
+                        using (MemoryStream memStream = new MemoryStream(Convert.FromBase64String(source)))
                         {
-                            using (CryptoStream csStream = new CryptoStream(memSteam, decryptor, CryptoStreamMode.Read))
+                            using (CryptoStream csStream = new CryptoStream(memStream, decryptor, CryptoStreamMode.Read))
                             {
                                 using (StreamReader srReader = new StreamReader(csStream))
                                 {

@@ -26,7 +26,7 @@ namespace BusinessIntelligenceTransfer.Uploader
         private string _trackID = "D0aE4fD9irzT5axpKKonTo2SMWiEndFhMz5/6zrD68qaQ=";
         private List<string> _uploadGuidList = new List<string>();
 
-        private string _Aespkey = "6b3RDudQMGZIsbPiKyarmzNgtaDLlmO+/4TAEyT2JPFK+wjt1YXv0+cIBGfcRCsN6xrt3m5+7WsT8riQyo9uG2u/qgxEBXX5ZLwQa7GLUwcbyoiC6t0Q2biy+7SlAsVOZ7GUoJ3x+QanJN58Jcannm10Pb9szbUs8nTFVR71WdFqVr3Hc4hf5wGpU4ONbrKZYvc27G24rDKXeb77DxVEHM/9hNH7tDCaOcbe22Z7QtGUUcOh1zgTuSyCQCFYSmg7/BrtpRKipCjVWz+FWkT/mcj4GDlXMdnCQoSY1YTom7Ac6kmZkLTuWUPC7jwuFrTMUli7n9CBa79+O+z20y7S4w==";
+        private string _rsaPublicKeyCode = "6b3RDudQMGZIsbPiKyarmzNgtaDLlmO+/4TAEyT2JPFK+wjt1YXv0+cIBGfcRCsN6xrt3m5+7WsT8riQyo9uG2u/qgxEBXX5ZLwQa7GLUwcbyoiC6t0Q2biy+7SlAsVOZ7GUoJ3x+QanJN58Jcannm10Pb9szbUs8nTFVR71WdFqVr3Hc4hf5wGpU4ONbrKZYvc27G24rDKXeb77DxVEHM/9hNH7tDCaOcbe22Z7QtGUUcOh1zgTuSyCQCFYSmg7/BrtpRKipCjVWz+FWkT/mcj4GDlXMdnCQoSY1YTom7Ac6kmZkLTuWUPC7jwuFrTMUli7n9CBa79+O+z20y7S4w==";
         private BITrackingClientEncryptedData _enReport;
 
         private const string _cnTimeZoneName = "China Standard Time";
@@ -88,7 +88,7 @@ namespace BusinessIntelligenceTransfer.Uploader
         {
             try
             {
-                string hashfile = string.Empty;
+                string rsaPublicKey = string.Empty;
 
                 BITrackingClientReportData report = new BITrackingClientReportData(1);
 
@@ -124,7 +124,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 _configUtils.FilterBlacklist(payload);
 
                 //Encode BI data
-                string SecureBIKey = String.Empty;
+                string hashedText = String.Empty;
                 report.Track_ProtocolVer = _trackProtocolVer;
                 report.Track_Serial_Count = BusinessIntelligenceUploader.Context.TrackSerialCount;
                 report.Client_utcDateTime = File.GetLastWriteTimeUtc(recordFile); //The datetime for generate .bi time
@@ -135,23 +135,23 @@ namespace BusinessIntelligenceTransfer.Uploader
                 report.Client_CallerAppName = BusinessIntelligenceUploader.Context.ClientCallerAppName;
                 report.Client_ManufacturingDate = BusinessIntelligenceUploader.Context.ClientManufacturingDate;
                 report.BITrackingEventGroups = payload.Select(kvp => new BITrackingEventConfigSet(kvp.Key, kvp.Value.Client_Events)).ToList();
-                report.Code = GetSha256HashCode(report.SerialNumber, report.Client_RandomUUID, report.Client_CallerAppName, report.Client_utcDateTime, out SecureBIKey); //SHA256 checksum
+                report.Code = GetSha256HashCode(report.SerialNumber, report.Client_RandomUUID, report.Client_CallerAppName, report.Client_utcDateTime, out hashedText); //SHA256 checksum
                 report.Code2 = _configUtils.GetConfigFlag();
                 report.Code3 = BusinessIntelligenceUploader.Context.CheckCode;
                 //encrypt checksum by RSA
                 using (CryptoURLHelper helper = new CryptoURLHelper())
                 {
-                    hashfile = helper.GetCode(_Aespkey);
+                    rsaPublicKey = helper.GetCode(_rsaPublicKeyCode);
                     _enReport = new BITrackingClientEncryptedData(1)
                     {
                         Track_ID = report.Track_ID,
                         Track_ProtocolVer = report.Track_ProtocolVer,
-                        Code = helper.RSAEncrypt(hashfile, GetSha256HashForSign(report)),
+                        Code = helper.RSAEncrypt(rsaPublicKey, GetSha256HashForSign(report)),
                         Package = Convert.ToBase64String(ProtobufSerializer.PBSerialize(report)),
                     };
                 }
 
-                hashfile = ""; // release
+                rsaPublicKey = ""; // release
                 return SendSingleHttpClientPost(recordFile);
             }
             catch (Exception ex)
@@ -160,10 +160,10 @@ namespace BusinessIntelligenceTransfer.Uploader
             }
             return BIUploadStatus.SendFail;
         }
-        private byte[] GetSha256HashCode(string SN, string UUID, string Caller, DateTime Time, out String base64code)
+        private byte[] GetSha256HashCode(string SN, string UUID, string Caller, DateTime Time, out String hashedText)
         {
             byte[] newValue = null;
-            base64code = String.Empty;
+            hashedText = String.Empty;
             try
             {
                 String value = SN + UUID + Caller + Time.ToString("MM\\/dd\\/yyyy HH:mm:ss:fff");
@@ -173,7 +173,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                     byte[] valueToBytes = System.Text.Encoding.UTF8.GetBytes(value);
                     newValue = sha256.ComputeHash(valueToBytes);
                 }
-                base64code = value;
+                hashedText = value;
             }
             catch (Exception)
             {
@@ -343,10 +343,10 @@ namespace BusinessIntelligenceTransfer.Uploader
             List<string> outList = new List<string>();
             foreach (var configSet in payload.Values)
             {
-                foreach (var business in configSet.Client_Events)
+                foreach (var eventData in configSet.Client_Events)
                 {
-                    outList.Add(business.GUID);
-                    business.GUID = string.Empty;//clear
+                    outList.Add(eventData.GUID);
+                    eventData.GUID = string.Empty;//clear
                 }
             }
             return outList;
