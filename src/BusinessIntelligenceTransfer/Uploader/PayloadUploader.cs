@@ -293,7 +293,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 string result = resp.Content.ReadAsStringAsync().Result;
                 BILog.Log(_className, $"[SendBI] Send BI Success, url:{dbiURL}", 376, _isDebug);
 
-                //5.J.	Message Feedback     
+                //Message Feedback     
                 try
                 {
                     var controlCodeDto = JsonSerializer.DeserializeJSon<ControlCodeDto>(result);
