@@ -7,7 +7,6 @@ using System.Text;
 using System.Net.Http;
 using System.Threading;
 using System.Net;
-#pragma warning disable CS0168
 using System.Net.Http.Headers;
 using Microsoft.Win32;
 using System.Runtime;
